@@ -82,6 +82,14 @@ namespace SerialPortCommunication
             return line;
         }
 
+        //MainWindow 用这个模式取出地址和类型
+        private (string, string) Check485(SerialPortManage com)
+        {
+            GroupCollection gc = Regex.Match(Line(com, parse.Set485Packet(2)), "^.*address (.+)  mode (.{1}).*$", RegexOptions.IgnoreCase).Groups;
+            Assert.True(gc[0].Success);
+            return (gc[1].Value, gc[2].Value);
+        }
+
         [Fact]
         public void BinaryReadReturnsTypeAndAddress()
         {
@@ -106,9 +114,7 @@ namespace SerialPortCommunication
         public void Shell485ReadMatchesMainWindowPattern()
         {
             SerialPortManage com = Connect(true);
-            GroupCollection gc = Regex.Match(Line(com, parse.Set485Packet(2)), "^.*address (.+)  mode (.{1}).*$", RegexOptions.IgnoreCase).Groups;
-            Assert.True(gc[0].Success);
-            Assert.Equal(("0", "1"), (gc[1].Value, gc[2].Value));
+            Assert.Equal(("0", "1"), Check485(com));
             com.PortClose();
         }
 
@@ -117,8 +123,7 @@ namespace SerialPortCommunication
         {
             SerialPortManage com = Connect(true);
             Assert.Contains("shell_485_set is ok", Line(com, parse.Set485Packet(1, "4660", 3)));
-            GroupCollection gc = Regex.Match(Line(com, parse.Set485Packet(2)), "^.*address (.+)  mode (.{1}).*$", RegexOptions.IgnoreCase).Groups;
-            Assert.Equal(("4660", "3"), (gc[1].Value, gc[2].Value));
+            Assert.Equal(("4660", "3"), Check485(com));
             com.PortClose();
         }
 
