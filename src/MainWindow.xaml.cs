@@ -84,10 +84,10 @@ namespace SerialPortCommunication
             com.PortOpen();
             // The countdown runs on a background thread for 10 one-second ticks. If it reaches 0
             // without a connect reply, it closes the port and restores the button.
+            connectwait = true;
             Task.Factory.StartNew(() =>
             {
                 int i = 10;
-                connectwait = true;
                 while (!com.connect && connectwait)
                 {
                     if (i == 0)
@@ -156,9 +156,9 @@ namespace SerialPortCommunication
                         //串口数据接收事件中，注意跨线程控件操作时，需手动编组，即使用Dispatcher.Invoke()
                         Dispatcher.Invoke(() =>
                         {
-                            // The reply is checked against the text box and the selected type. For
-                            // example, bytes 0x12 0x34 must match the text "1234".
-                            if (addressTB.Text == buffer[2].ToString("X2") + buffer[3].ToString("X2") && (int)sensorList.SelectedValue == buffer[1])
+                            // The reply is checked against the text box, in any letter case, and the
+                            // selected type. For example, bytes 0x12 0x34 must match the text "1234".
+                            if (addressTB.Text.ToUpper() == buffer[2].ToString("X2") + buffer[3].ToString("X2") && (int)sensorList.SelectedValue == buffer[1])
                             {
                                 MessageBox.Show("设置成功");
                             }
@@ -168,6 +168,7 @@ namespace SerialPortCommunication
                             }
                             setbtn.Content = "设置";
                             setbtn.IsEnabled = true;
+                            sensorList.IsEnabled = true;
                         });
                         break;
                     case 0xAA:
@@ -202,6 +203,7 @@ namespace SerialPortCommunication
                         MessageBox.Show("设置成功");
                         setbtn.Content = "设置";
                         setbtn.IsEnabled = true;
+                        sensorList.IsEnabled = true;
                     });
                     return;
                 }
@@ -306,6 +308,7 @@ namespace SerialPortCommunication
                     // selected.
                     MessageBox.Show(ex.Message);
                     setbtn.IsEnabled = true;
+                    sensorList.IsEnabled = true;
                 }
             }
         }

@@ -43,17 +43,17 @@ namespace SerialPortCommunication
         }
         public void Write(byte[] buffer)
         {
-            com.Write(buffer, 0, buffer.Length);
-            // read is set only after writing, so the handler stops discarding just as the reply is
-            // due. DiscardInBuffer then drops any stale bytes that arrived earlier.
-            read = true;
+            // Stale bytes are dropped and read is set before writing, so the handler stops
+            // discarding before the reply can arrive.
             com.DiscardInBuffer();
+            read = true;
+            com.Write(buffer, 0, buffer.Length);
         }
         public void WriteLine(string text)
         {
-            com.WriteLine(text);
-            read = true;
             com.DiscardInBuffer();
+            read = true;
+            com.WriteLine(text);
         }
 
         /// <summary>
@@ -89,14 +89,20 @@ namespace SerialPortCommunication
                 if (start == 0x55 || start == 0xAA)
                 {
                     byte[] buffer = new byte[8];
-                    com.Read(buffer, 1, 7);
+                    // Read may return fewer bytes than asked, so it is repeated until the frame is
+                    // full.
+                    int count = 1;
+                    while (count < 8)
+                    {
+                        count += com.Read(buffer, count, 8 - count);
+                    }
                     buffer[0] = start;
                     DataReceivedCall(this, buffer);
                 }
                 else
                 {
-                    // A frame that is not recognised is consumed up to the next newline.
-                    com.ReadLine();
+                    // A frame that is not recognised is dropped with the rest of the buffer.
+                    com.DiscardInBuffer();
                 }
             }
             else
@@ -104,13 +110,17 @@ namespace SerialPortCommunication
                 if (start == 0x05)
                 {
                     byte[] buffer = new byte[8];
-                    com.Read(buffer, 1, 7);
+                    int count = 1;
+                    while (count < 8)
+                    {
+                        count += com.Read(buffer, count, 8 - count);
+                    }
                     buffer[0] = start;
                     DataReceivedCall(this, buffer);
                 }
                 else
                 {
-                    com.ReadLine();
+                    com.DiscardInBuffer();
                 }
             }
         }

@@ -31,6 +31,8 @@ namespace SerialPortCommunication
             {
                 if (parse.Check(buffer))
                 {
+                    //MainWindow 中用户的下一次点击总在 read 复位之后
+                    com.read = false;
                     if (buffer[0] == 0x05)
                     {
                         com.connect = true;
@@ -39,7 +41,6 @@ namespace SerialPortCommunication
                     {
                         frames.Add(buffer);
                     }
-                    com.read = false;
                 }
             };
             com.Shell485ReceivedCall += (sender, s) =>
@@ -124,6 +125,35 @@ namespace SerialPortCommunication
             SerialPortManage com = Connect(true);
             Assert.Contains("shell_485_set is ok", Line(com, parse.Set485Packet(1, "4660", 3)));
             Assert.Equal(("4660", "3"), Check485(com));
+            com.PortClose();
+        }
+
+        [Fact]
+        public void NoisyFrameIsDroppedAndNextReadIsAnswered()
+        {
+            SerialPortManage com = Connect(false);
+            //板子不应答全零的帧，read 为 true 时收到首字节不对的杂散数据
+            com.Write(new byte[8]);
+            board.Send(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+            Thread.Sleep(200);
+            Assert.Equal(0xAA, Frame(com, new Packet { Start = 0xaa })[0]);
+            com.PortClose();
+        }
+
+        [Fact]
+        public void FrameArrivingInTwoPartsIsReadWhole()
+        {
+            SerialPortManage com = Connect(false);
+            //read 为 false 时的杂散数据让接收线程在等待，应答随后分两段到达
+            board.Send(new byte[8]);
+            Thread.Sleep(200);
+            com.Write(new byte[8]);
+            byte[] reply = parse.SetPacket(new Packet { SensorType = 1, Start = 0xaa });
+            board.Send(reply[..4]);
+            Thread.Sleep(200);
+            board.Send(reply[4..]);
+            Assert.True(frames.TryTake(out byte[] frame, Wait), "no frame reply");
+            Assert.Equal(reply, frame);
             com.PortClose();
         }
 

@@ -139,10 +139,9 @@ namespace SerialPortCommunication
             return xor;
         }
 
-        //真实板子的线路和处理时间约 100 ms；程序发送后会清空输入缓冲区，所以不能立即应答
-        private void Send(byte[] reply)
+        //板子立即应答；测试也用它发送杂散或分段的数据
+        public void Send(byte[] reply)
         {
-            Thread.Sleep(100);
             master.Write(reply, 0, reply.Length);
             master.Flush();
         }
