@@ -89,13 +89,8 @@ namespace SerialPortCommunication
                 if (start == 0x55 || start == 0xAA)
                 {
                     byte[] buffer = new byte[8];
-                    // Read may return fewer bytes than asked, so it is repeated until the frame is
-                    // full.
-                    int count = 1;
-                    while (count < 8)
-                    {
-                        count += com.Read(buffer, count, 8 - count);
-                    }
+                    // Read may return fewer bytes than asked, so the frame is read exactly.
+                    com.BaseStream.ReadExactly(buffer, 1, 7);
                     buffer[0] = start;
                     DataReceivedCall(this, buffer);
                 }
@@ -110,11 +105,7 @@ namespace SerialPortCommunication
                 if (start == 0x05)
                 {
                     byte[] buffer = new byte[8];
-                    int count = 1;
-                    while (count < 8)
-                    {
-                        count += com.Read(buffer, count, 8 - count);
-                    }
+                    com.BaseStream.ReadExactly(buffer, 1, 7);
                     buffer[0] = start;
                     DataReceivedCall(this, buffer);
                 }
